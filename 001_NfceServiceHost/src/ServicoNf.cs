@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 
 using NFeSecurity.Core;
 using NFeSecurity.Core.Domain.Repository;
-using NFeSecurity.Core.Domain.Repository.Base;
+using static NFeSecurity.Core.Domain.Repository.Base;
 using NFeSecurity.Core.Domain.Services;
 using NfceServiceHost.NfceProxy;
 using NfceServiceHost.Soa;

@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 
 using NfceServiceHost.NfceProxy;
+using NFeSecurity.Core.Domain;
 using NFeSecurity.Core.Domain.Repository;
 using NFeSecurity.Core.Domain.Services;
 using NFeSecurity.Core.Services;
