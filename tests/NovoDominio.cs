@@ -6,7 +6,8 @@ namespace NFCeServiceHost.Tests
 {
     /// <summary>
     /// Runs a test in a new AppDomain of the test folder, as a new start of the program: its own
-    /// statics, and the tests' config with the given appSettings added.
+    /// statics, and the tests' config with the given appSettings added. The domain stays loaded:
+    /// Mono crashes unloading one whose WCF hosts ran.
     /// </summary>
     static class NovoDominio
     {
@@ -26,7 +27,6 @@ namespace NFCeServiceHost.Tests
             }
             finally
             {
-                AppDomain.Unload(dominio);
                 File.Delete(config);
             }
         }
