@@ -125,7 +125,7 @@ namespace NfceServiceHost
                         {
                             log.Info("Get CfgOffLine");
                             cfg = svc.ObterConfiguracaoOffLine(cnpj);
-                            _repOffLine.PersistirConfiguracao();
+                            _repOffLine.ArmazenarConfiguracao(cfg);
                             log.InfoFormat("Ret CfgOffLine: {0}, Amb:{1}", cfg.Cnpj, cfg.tpAmb);
                         }
 
