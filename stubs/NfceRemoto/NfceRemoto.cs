@@ -33,6 +33,7 @@ namespace NfceRemoto
         static readonly List<Documento> Documentos = new List<Documento>();
         static readonly HashSet<string> Inutilizados = new HashSet<string>();
         static string _exportacao;
+        static int _protocolo;
 
         public static bool EmContingencia { get; set; } = bool.Parse(Ler("EmContingencia"));
 
@@ -124,15 +125,15 @@ namespace NfceRemoto
                     cfg.ObterTokenNbr(), cfg.ObterTokenVal(), dados.Versao);
                 var doc = new Documento { Oid = Documentos.Count + 1, Fiscal = fiscal, Xml = xml, Status = status, UrlQrCode = url };
                 if (status == "Autorizado")
-                    doc.ProtocoloAutorizacao = Protocolo(chave.Uf, doc.Oid);
+                    doc.ProtocoloAutorizacao = Protocolo(chave.Uf);
                 Documentos.Add(doc);
                 return Status(doc);
             }
         }
 
-        static string Protocolo(string uf, int numero)
+        static string Protocolo(string uf)
         {
-            return uf + DateTime.Now.ToString("yy") + numero.ToString("00000000000");
+            return uf + DateTime.Now.ToString("yy") + (++_protocolo).ToString("00000000000");
         }
 
         static Documento Buscar(string chave)
@@ -189,7 +190,7 @@ namespace NfceRemoto
                     return new retStatus { exMessage = "Documento não autorizado: " + doc.Status };
 
                 doc.Status = "Cancelado";
-                doc.ProtocoloCancelamento = Protocolo(doc.Fiscal.ChaveDocumento.Uf, Documentos.Count + Inutilizados.Count + 1);
+                doc.ProtocoloCancelamento = Protocolo(doc.Fiscal.ChaveDocumento.Uf);
                 return Status(doc);
             }
         }
