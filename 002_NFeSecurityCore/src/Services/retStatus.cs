@@ -18,5 +18,11 @@ namespace NFeSecurity.Core.Services
         public string numeroProtocoloAutorizacao { get; set; }
         public string urlQrCode { get; set; }
         public string exMessage { get; set; }
+
+        public override string ToString()
+        {
+            return "chave: " + chave + " autorizacao: " + statusAutorizacao + " cancelamento: " + statusCancelamento +
+                   " protocolo: " + numeroProtocoloAutorizacao + " exMessage: " + exMessage;
+        }
     }
 }
