@@ -34,6 +34,7 @@ namespace NFCeServiceHost.Tests
             var com = Instalador("<add key=\"ServiceName\" value=\"NfceLoja2\" /><add key=\"ServiceDisplayName\" value=\"NFCe Loja 2\" />");
             Assert.Equal("NfceLoja2", com.ServiceName);
             Assert.Equal("NFCe Loja 2", com.DisplayName);
+            Assert.Equal("NfceLoja3", Instalador("<add key=\"ServiceName\" value=\"NfceLoja3\" />").DisplayName);
 
             var sem = Instalador("<add key=\"ServiceDisplayName\" value=\"NFCe Loja 2\" />");
             Assert.Equal("NFCeServiceHost", sem.ServiceName);

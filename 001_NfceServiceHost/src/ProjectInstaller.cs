@@ -37,10 +37,11 @@ namespace NfceServiceHost
 
             var userCfg = ConfigurationManager.OpenMappedExeConfiguration(filemap, ConfigurationUserLevel.None);
             // Only the presence of "ServiceName" is checked; when it is present,
-            // "ServiceDisplayName" is read in the same step.
+            // "ServiceDisplayName" is read in the same step, and without it the display name is the
+            // service name.
             if (userCfg.AppSettings.Settings["ServiceName"] != null)
             {
-                _serviceInstaller.DisplayName = userCfg.AppSettings.Settings["ServiceDisplayName"].Value;
+                _serviceInstaller.DisplayName = (userCfg.AppSettings.Settings["ServiceDisplayName"] ?? userCfg.AppSettings.Settings["ServiceName"]).Value;
                 _serviceInstaller.ServiceName = userCfg.AppSettings.Settings["ServiceName"].Value;
             }
             // LocalSystem lets the service open the local HTTP endpoint and write its offline

@@ -112,9 +112,10 @@ namespace NfceServiceHost
 
                 // A null config means no offline settings exist yet. This value also decides in
                 // the catch block whether a failure switches to contingency.
-                var cfg = _repOffLine.ObterConfiguracao();
+                NFeSecurity.Core.Domain.ConfiguracaoOffLine cfg = null;
                try
                {
+                    cfg = _repOffLine.ObterConfiguracao();
                     using (var svc = FabricaServico.GetNfCeServiceClient())
                     {
                         var cnpj = ConfigurationManager.AppSettings["Cnpj"];

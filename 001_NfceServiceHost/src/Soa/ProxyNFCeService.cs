@@ -355,8 +355,8 @@ namespace NfceServiceHost.Soa
             {
                 // Builds the local document key from the CNPJ, "65", the serie padded to 3 digits
                 // and the number padded to 9, e.g. serie 1, number 42 gives "001" then
-                // "000000042".
-                return _svcOffLine.GetStatusDocLocal(cnpj + "65" + serie.Value.ToString("000") + numero.Value.ToString("000000000"));
+                // "000000042"; a missing serie or number counts as 0.
+                return _svcOffLine.GetStatusDocLocal(cnpj + "65" + serie.GetValueOrDefault().ToString("000") + numero.GetValueOrDefault().ToString("000000000"));
             }
 
             using (var nf = FabricaServico.GetNfCeServiceClient())
@@ -376,12 +376,12 @@ namespace NfceServiceHost.Soa
                 var cfg = _repOffLine.ObterConfiguracao();
                 if (cfg == null) return;
 
-                counter++;
+                var contador = System.Threading.Interlocked.Increment(ref counter);
                 // A percentage turned into a fraction. At 25 the fraction is 0.25: counter 4 gives
                 // int(1.0)=1 against int(0.75)=0, so it sends; counters 1 to 3 give 0 against 0,
                 // so they return. One call in four is sent.
                 var freq = cfg.percAmostraTempoRede * 0.01f;
-                if (((int)(counter * freq)) == ((int)((counter - 1) * freq)))
+                if (((int)(contador * freq)) == ((int)((contador - 1) * freq)))
                     return;
             }
 
