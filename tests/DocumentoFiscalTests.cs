@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using System.Xml.Linq;
 using NFeSecurity.Core.Domain;
 using NFeSecurity.Core.Domain.Repository;
@@ -18,11 +19,12 @@ namespace NFCeServiceHost.Tests
             var doc = new DocumentoFiscal(XDocument.Load(Path.Combine(Ambiente.Pasta, "nfce.xml")));
             var cfg = new ConfiguracaoOffLine { FaixaInicialSerieContingencia = faixa };
             cfg.SetFaixa(900, 7);
+            var ns = doc.Xns;
+            var ide = doc.Documento.Root.Element(ns + "infNFe").Element(ns + "ide");
+            ide.Add(new XElement(ns + "NFref", new XElement(ns + "refNFe", "35260511222333000181650010000000411123456785")));
 
             doc.MudarDocumentoParaOffLine(cfg, emContingencia);
 
-            var ns = doc.Xns;
-            var ide = doc.Documento.Root.Element(ns + "infNFe").Element(ns + "ide");
             var chave = new ChaveDocumento(doc.Documento.Root.Element(ns + "infNFe").Attribute("Id").Value);
             Assert.Equal(serie, chave.Serie);
             Assert.Equal(numero, chave.Numero);
@@ -30,6 +32,7 @@ namespace NFCeServiceHost.Tests
             Assert.Equal(chave.Digito, new ChaveDocumento(chave.ObterChave()).Digito);
             Assert.True(chave.CheckChave(ide, ns));
             Assert.Equal((string)ide.Element(ns + "dhEmi"), (string)ide.Element(ns + "dhCont"));
+            Assert.Equal(new[] { "dhCont", "xJust", "NFref" }, ide.Element(ns + "verProc").ElementsAfterSelf().Select(e => e.Name.LocalName));
             Assert.Equal(faixa == -1 ? 7 : 8, cfg.GetFaixa(900));
         }
 
@@ -52,6 +55,7 @@ namespace NFCeServiceHost.Tests
             NovoDominio.Executar(() =>
             {
                 var rep = new OffLineRepository();
+                Assert.Equal("Falta ConfigOffline. Não é possível uso do Proxy!", new NFCeOffLineService(rep).Autoriza(Ambiente.Nfce()).exMessage);
                 rep.ArmazenarConfiguracao(new ConfiguracaoOffLine
                 {
                     Cnpj = "11222333000181", tpAmb = "2", Token = "000001|CSC", FaixaInicialSerieContingencia = -1,

@@ -82,9 +82,9 @@ namespace NFeSecurity.Core.Domain
             ideElement.Element(Xns + "serie").Value = ChaveDocumento.Serie.ToString();
             ideElement.Element(Xns + "nNF").Value = ChaveDocumento.Numero.ToString();
             Documento.Root.Element(Xns + "infNFe").Attribute("Id").Value = ChaveDocumento.ObterId();
-            // dhCont reuses the emission time read before any change; the Add appends at the end
-            // of ide, which the schema order expects for these two fields.
-            ideElement.Add(
+            // dhCont reuses the emission time read before any change; both go right after verProc,
+            // before any NFref, as the schema order expects for these two fields.
+            ideElement.Element(Xns + "verProc").AddAfterSelf(
                 new XElement(Xns + "dhCont", dhEmi),
                 new XElement(Xns + "xJust", "Falha de comunicacao (internet) !"));
         }

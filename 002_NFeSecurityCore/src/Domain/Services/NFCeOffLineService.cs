@@ -29,8 +29,10 @@ namespace NFeSecurity.Core.Domain.Services
             // tratar o xml e criar o document
             var documento = new DocumentoFiscal(MontarDocumento(xml));
 
-            // Config is dereferenced without a null check, and ObterConfiguracao returns null when
-            // the file is missing a token or is unreadable.
+            // ObterConfiguracao returns null when the file is missing a token or is unreadable.
+            if (configOffLine == null)
+                return new retStatus { exMessage = "Falta ConfigOffline. Não é possível uso do Proxy!" };
+
             if (documento.DadosDocumento.TipoAmbiente != configOffLine.tpAmb)
                 return new retStatus { exMessage = "Ambiente Off-line ["+configOffLine.tpAmb + "], difere do Ambiente do Documento" };
 
