@@ -1,5 +1,3 @@
-using System;
-using System.IO;
 using NFeSecurity.Core.Domain;
 using NFeSecurity.Core.Domain.Repository;
 using Xunit;
@@ -47,7 +45,6 @@ namespace NFCeServiceHost.Tests
                 rep.ArmazenarConfiguracao(remota);
                 Assert.Equal(3, rep.ObterConfiguracao().GetFaixa(900));
             });
-            File.Delete(new OffLineRepository().ObterNomeArquivoConfiguracao());
         }
 
         [Fact]
@@ -69,7 +66,6 @@ namespace NFCeServiceHost.Tests
                 new OffLineRepository().ArmazenarConfiguracao(Configuracao(" ", 900, 15));
             });
             NovoDominio.Executar(() => Assert.Null(new OffLineRepository().ObterConfiguracao()));
-            File.Delete(new OffLineRepository().ObterNomeArquivoConfiguracao());
         }
     }
 }
