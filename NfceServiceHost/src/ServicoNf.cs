@@ -134,7 +134,7 @@ namespace NfceServiceHost
                         string arq;
                         // Authorised documents are sent first. After each one the contingency flag
                         // is cleared so new requests try the remote service again.
-                        while ((arq = _repOffLine.GetLastDoc("-aut.xml")) != null)
+                        while ((arq = _repOffLine.GetLastDoc(ExtAut)) != null)
                         {
                             SendInBackGround(cnpj, arq, svc);
 
@@ -201,7 +201,7 @@ namespace NfceServiceHost
             
             // Cancellations are replayed through Cancela. When no cancellation can be read from
             // the file, ret stays empty and the file counts as sent.
-            if (arq.EndsWith("-can.xml"))
+            if (arq.EndsWith(ExtCan))
             {
                 var docObj = _repOffLine.GetDocCancelamento(xml);
                 if (docObj != null) ret = svc.Cancela(docObj.Cnpj, docObj.Chave, docObj.Justificativa);

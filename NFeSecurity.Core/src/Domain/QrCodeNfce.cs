@@ -27,7 +27,7 @@ namespace NFeSecurity.Core.Domain
                 query.Append("|"); // SD p + CHAVE+ versaoQrCode +
                 query.Append(amb); // SD p + CHAVE+ versaoQrCode +amb
                 query.Append("|"); // SD p + CHAVE+ versaoQrCode +amb
-                if (chave.TpEmis == "9")
+                if (chave.TpEmis == TpEmis.OffLine)
                 { //OffLine
                     // dtEmi must be in yyyy-MM-dd... form; characters 8-9 are the day, e.g.
                     // "2019-05-17T..." gives "17".

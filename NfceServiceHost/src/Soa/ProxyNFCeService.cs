@@ -275,7 +275,7 @@ namespace NfceServiceHost.Soa
             {
                 // In contingency only locally authorised documents are returned; any other key
                 // throws.
-                var arq = _repOffLine.ExistsDoc(chave, "-aut.xml");
+                var arq = _repOffLine.ExistsDoc(chave, Base.ExtAut);
                 if (arq != null) return _repOffLine.ObterDocumento(arq);
 
                 throw new Exception("Documento não encontrado Off-Line");

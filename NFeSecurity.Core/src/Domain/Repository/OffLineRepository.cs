@@ -223,11 +223,11 @@ namespace NFeSecurity.Core.Domain.Repository
             // Fallback for destinations not handled below; in a C# string "\t" is a tab.
             string diretorio = "c:\temp";
             if (destino == Base.Destino.Erro)
-                diretorio = Path.Combine(ObterPathAplicacao(), "Xml.Error");
+                diretorio = Path.Combine(ObterPathAplicacao(), Base.DirNameError);
             else if (destino == Base.Destino.Enviado)
-                diretorio = Path.Combine(ObterPathAplicacao(), "Xml.Enviados");
+                diretorio = Path.Combine(ObterPathAplicacao(), Base.DirSaveXml);
             else if( destino == Base.Destino.OffLine)
-                diretorio = Path.Combine(ObterPathAplicacao(), "Xml.Offline");
+                diretorio = Path.Combine(ObterPathAplicacao(), Base.DirNameXml);
 
             // Every call creates the folder when it is missing, so readers never hit a missing
             // directory.
