@@ -124,13 +124,12 @@ namespace NFeSecurity.Core.Domain
             // With no technical-contact data in the config the document is left as is.
             if (configOffLine.infRespTecnico == null) return;
 
-            var mel = Documento.Root.Element(Xns + "infNFe");
-            var ide = mel.Element(Xns+"ide");
+            var infNFe = Documento.Root.Element(Xns + "infNFe");
 
             // An existing infRespTec block is kept; only the CSRT pair is replaced below.
-            if (mel.Element(Xns + "infRespTec") == null)
+            if (infNFe.Element(Xns + "infRespTec") == null)
             {
-                mel.LastNode.AddAfterSelf(new XElement(Xns + "infRespTec",
+                infNFe.LastNode.AddAfterSelf(new XElement(Xns + "infRespTec",
                     new XElement(Xns + "CNPJ", configOffLine.infRespTecnico.Cnpj),
                     new XElement(Xns + "xContato", configOffLine.infRespTecnico.xContato),
                     new XElement(Xns + "email", configOffLine.infRespTecnico.eMail),
@@ -141,11 +140,11 @@ namespace NFeSecurity.Core.Domain
             {
                 // The old pair is removed first so that calling this twice does not leave
                 // duplicate idCSRT/hashCSRT.
-                mel.Element(Xns + "infRespTec").Element(Xns + "idCSRT")?.Remove();
-                mel.Element(Xns + "infRespTec").Element(Xns + "hashCSRT")?.Remove();
+                infNFe.Element(Xns + "infRespTec").Element(Xns + "idCSRT")?.Remove();
+                infNFe.Element(Xns + "infRespTec").Element(Xns + "hashCSRT")?.Remove();
                 // The hash uses the current key, so this must follow any renumbering of the
                 // document.
-                mel.Element(Xns + "infRespTec").LastNode.AddAfterSelf(
+                infNFe.Element(Xns + "infRespTec").LastNode.AddAfterSelf(
                     new XElement(Xns + "idCSRT", configOffLine.infRespTecnico.idCSRT.Value.ToString("00")),
                     new XElement(Xns + "hashCSRT", Util.HashB64(configOffLine.infRespTecnico.CSRT, ChaveDocumento.ObterChave()))
                 );
@@ -154,13 +153,13 @@ namespace NFeSecurity.Core.Domain
         
         internal void SalvarChaveCanRef(String chave)
         {
-            var mel = Documento.Root.Element(Xns + "infNFe");
-            if (mel.Element(Xns + "infAdic") == null)
+            var infNFe = Documento.Root.Element(Xns + "infNFe");
+            if (infNFe.Element(Xns + "infAdic") == null)
             {
                 // The new infAdic goes right after pag, which throws if pag is absent.
-                mel.Element(Xns + "pag").AddAfterSelf(new XElement(Xns + "infAdic"));
+                infNFe.Element(Xns + "pag").AddAfterSelf(new XElement(Xns + "infAdic"));
             }
-            var infAdic = mel.Element(Xns + "infAdic");
+            var infAdic = infNFe.Element(Xns + "infAdic");
 
             var RefCanc = new XElement(Xns + "obsCont",
                     new XAttribute("xCampo", "RefCanc"),
@@ -182,10 +181,8 @@ namespace NFeSecurity.Core.Domain
         /// </summary>
         public bool isDocValido(string baseDiretorio, out string ErrorMessage)
         {
-            var documento = Documento;
-            XNamespace ns = documento.Root.Name.Namespace;
-            var root = documento.Root;
-            var versao = (string)root.Element(ns + "infNFe")?.Attribute("versao");
+            XNamespace ns = Documento.Root.Name.Namespace;
+            var versao = (string)Documento.Root.Element(ns + "infNFe")?.Attribute("versao");
             if (string.IsNullOrWhiteSpace(versao))
             {
                 ErrorMessage = "Não encontrado atributo 'versao' no documento";
@@ -212,7 +209,7 @@ namespace NFeSecurity.Core.Domain
             bool value = true;
             var erros = "";
             // All schema errors are collected rather than stopping at the first one.
-            documento.Validate(Schemas, (o, e) =>
+            Documento.Validate(Schemas, (o, e) =>
             {
                 erros += e.Message + "; ";
                 value = false;

@@ -63,8 +63,7 @@ namespace NfceServiceHost.Soa
                 {
                     using (var nf = FabricaServico.GetNfCeServiceClient())
                     {
-                        var ret = nf.GetStatusProt(cnpj, serie, numero);
-                        return ret;
+                        return nf.GetStatusProt(cnpj, serie, numero);
                     }
                 }
                 catch (Exception ex)

@@ -133,9 +133,7 @@ namespace NFeSecurity.Core.Domain.Repository
         {
             using (var reader = File.OpenText(arquivo))
             {
-                var conteudo = reader.ReadToEnd();
-
-                return conteudo;
+                return reader.ReadToEnd();
             }
         }
 
@@ -184,8 +182,7 @@ namespace NFeSecurity.Core.Domain.Repository
                 {
                     var serializer =
                         new XmlSerializer(typeof(DocCancelamento));
-                    var docCancelamento = (DocCancelamento)serializer.Deserialize(reader);
-                    return docCancelamento;
+                    return (DocCancelamento)serializer.Deserialize(reader);
                 }
                 catch
                 {
