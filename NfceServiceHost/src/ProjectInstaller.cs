@@ -8,13 +8,13 @@ using System.Configuration;
 
 namespace NfceServiceHost
 {
+    /// <summary>
+    /// Registers the service with the Service Control Manager; both installers are added in the
+    /// constructor so installutil picks them up.
+    /// </summary>
     [RunInstaller(true)]
     public partial class ProjectInstaller : Installer
     {
-        /// <summary>
-        /// Registers the service with the Service Control Manager; both installers are added in the
-        /// constructor so installutil picks them up.
-        /// </summary>
         readonly ServiceProcessInstaller _processInstaller;
         readonly ServiceInstaller _serviceInstaller;
 

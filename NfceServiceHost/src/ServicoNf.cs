@@ -16,12 +16,12 @@ using NfceServiceHost.Soa;
 
 namespace NfceServiceHost
 {
+    /// <summary>
+    /// Runs the local WCF gateway and a timer-driven sync that sends pending offline documents
+    /// and refreshes the offline configuration.
+    /// </summary>
     public partial class ServicoNf : ServiceBase
     {
-        /// <summary>
-        /// Runs the local WCF gateway and a timer-driven sync that sends pending offline documents
-        /// and refreshes the offline configuration.
-        /// </summary>
         private static readonly log4net.ILog log = log4net.LogManager.GetLogger(typeof(ServicoNf));
 
         private readonly IOffLineRepository _repOffLine;
