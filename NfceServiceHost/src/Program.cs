@@ -75,9 +75,6 @@ namespace NfceServiceHost
             _watcher.Filter = filteredBy;
             _watcher.NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.LastAccess;
 
-            // Begin watching.
-            _watcher.EnableRaisingEvents = true;
-
             // Add event handler.
             _watcher.Changed += new FileSystemEventHandler(FileChanged);
 
