@@ -10,7 +10,7 @@ using Remoto = NfceRemoto.NfceRemoto;
 namespace NFCeServiceHost.Tests
 {
     /// <summary>
-    /// The jobs of the local endpoint that go to the remote service, online.
+    /// The operations of the local endpoint that go to the remote service, online.
     /// </summary>
     public class RemotoTests
     {
